@@ -221,7 +221,7 @@ namespace plugins
 
         private string hora(DateTime valor)
         {
-            return valor.ToString("hhmmss");
+            return valor.ToString("HHmmss");
         }
 
         private string valor(decimal valor, string tipo)
@@ -260,19 +260,13 @@ namespace plugins
             int i = 0;
             string r2_tipo_registro = "2";
             string r2_ind_retorno = "  RPS";
-            string r2_serie = "";       
             string r2_numero_lote = "";
-            string r2_num_rps = "";
-            string r2_data = "";
-            string r2_hora = "";
             string r2_tipo_recolhimento = "E";
             string r2_municipio_prestacao = "";
             string r2_num_autoriz_municipio = "";
             string r2_nota_cancelada = "";
             string r2_cnae = "";
             string r2_desc_isso = "";
-            string r2_plano_servicos = "";
-            string r2_tributa_municipio  = "1";
             string r2_num_aliquota  = "";
             string r2_mod_beneficio = "";
             string r2_local_incidencia = "";
@@ -281,35 +275,42 @@ namespace plugins
             string r2_local_cidade = "";
             string r2_local_uf = "";
             string r2_local_cep = "";
-            string r2_valor_dedut = "";
-            string r2_valor_serv = "";
             string r2_reservado = "";
-            string r2_valor_iss_ret = "";
-            string r2_tomador_fisica = "";
-            string r2_tomador_cidade_estrangeira = "";
-            string r2_pais = "";
-            string r2_tipo_logradouro = "";
-            string r2_tomador_cpf_cgc = "";
-            string r2_tomador_razao_social = "";
-            string r2_tomador_end = "";
-            string r2_tomador_num = "";
-            string r2_tomador_compl = "";
-            string r2_tomador_bairro = "";
-            string r2_tomador_cidade = "";
-            string r2_tomador_uf = "";
-            string r2_tomador_cep = "";
-            string r2_tomador_email = "";
             string r2_num_guia = "000000";
             string r2_valor_guia = "000000000000000";
             string r2_nota_substituida = "";
-            string discriminacao = "";
 
             while (i < envio.EnviarLoteRpsEnvio.LoteRps.ListaRps.Length)
             {
+                string r2_serie = "";       
+                string r2_num_rps = "";
+                string r2_data = "";
+                string r2_hora = "";
+                string r2_plano_servicos = "";
+                string r2_tributa_municipio  = "1";
+                string r2_valor_dedut = "";
+                string r2_valor_serv = "";
+                string r2_valor_iss_ret = "";
+                string r2_tomador_fisica = "";
+                string r2_tomador_cidade_estrangeira = "";
+                string r2_pais = "";
+                string r2_tipo_logradouro = "";
+                string r2_tomador_cpf_cgc = "";
+                string r2_tomador_razao_social = "";
+                string r2_tomador_end = "";
+                string r2_tomador_num = "";
+                string r2_tomador_compl = "";
+                string r2_tomador_bairro = "";
+                string r2_tomador_cidade = "";
+                string r2_tomador_uf = "";
+                string r2_tomador_cep = "";
+                string r2_tomador_email = "";
+                string discriminacao = "";
+
                 r2_num_rps = num(envio.ComplementoRps[i].IdentificacaoRps.Numero, 10);
                 r2_serie = envio.ComplementoRps[i].IdentificacaoRps.Serie.Trim();
-                r2_data = data(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.DataEmissao);
-                r2_hora = hora(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.DataEmissao);
+                r2_data = data(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Rps.DataEmissao);
+                r2_hora = hora(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Rps.DataEmissao);
                 arqnumeroRPS = r2_num_rps;
                 arqserieRPS = r2_serie;
 
