@@ -24,11 +24,11 @@ namespace barueri_ws
             public string SituacaoArq;
             public string NomeArqRetorno;
             public string Mensagem;
+            public string Arquivo;
         }
 
         HttpListener ouvinte = new HttpListener();
         Dictionary<string, Remessa> remessas = new Dictionary<string, Remessa>();
-        Dictionary<string, string> arquivos = new Dictionary<string, string>();
         int ultimoProtocolo = 0;
         int ultimaNfse = 0;
 
@@ -184,7 +184,7 @@ namespace barueri_ws
                 remessa.SituacaoArq = "2";
                 remessa.NomeArqRetorno = "ERR_" + protocolo + ".txt";
                 remessa.Mensagem = "Arquivo com " + erros.Count + " erro(s)";
-                arquivos[remessa.NomeArqRetorno] = String.Join("\r\n", erros);
+                remessa.Arquivo = String.Join("\r\n", erros);
                 return remessa;
             }
 
@@ -200,7 +200,7 @@ namespace barueri_ws
             remessa.SituacaoArq = "1";
             remessa.NomeArqRetorno = "RET_" + protocolo + ".txt";
             remessa.Mensagem = "Arquivo importado: " + registros2.Count + " NFS-e";
-            arquivos[remessa.NomeArqRetorno] = retorno.ToString();
+            remessa.Arquivo = retorno.ToString();
             return remessa;
         }
 
@@ -223,10 +223,10 @@ namespace barueri_ws
             string nome = Campo(pedido, "NomeArqRetorno");
             lock (remessas)
             {
-                string conteudo;
-                if (!arquivos.TryGetValue(nome, out conteudo))
-                    return Mensagens("E004", "Arquivo " + nome + " não encontrado", "Baixe o arquivo indicado em NomeArqRetorno pela consulta do status");
-                return Elemento("ArquivoRPSBase64", Convert.ToBase64String(Encoding.UTF8.GetBytes(conteudo))) + Mensagens("OK200", "Arquivo " + nome, "");
+                foreach (Remessa remessa in remessas.Values)
+                    if (remessa.NomeArqRetorno == nome)
+                        return Elemento("ArquivoRPSBase64", Convert.ToBase64String(Encoding.UTF8.GetBytes(remessa.Arquivo))) + Mensagens("OK200", remessa.Mensagem, "");
+                return Mensagens("E004", "Arquivo " + nome + " não encontrado", "Baixe o arquivo indicado em NomeArqRetorno pela consulta do status");
             }
         }
     }
