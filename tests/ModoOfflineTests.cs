@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using nfsecomum;
 using Xunit;
@@ -31,7 +32,7 @@ public class ModoOfflineTests
     {
         string[] linhas = Enviar("00000000000101");
 
-        Assert.Equal(new[] { '1', '2', '3', '3', '3', '3', '2', '9' }, System.Array.ConvertAll(linhas, l => l[0]));
+        Assert.Equal(new[] { '1', '2', '3', '3', '3', '3', '2', '9' }, Array.ConvertAll(linhas, l => l[0]));
         Assert.Equal("11234567PMB00200000000001", linhas[0]);
         Assert.Equal("301000000000001500", linhas[2]);
         Assert.Equal("9" + "0000008" + "000000000145000" + "000000000006150", linhas[7]);

@@ -67,7 +67,7 @@ namespace barueri_ws
             }
         }
 
-        public string Responder(string corpo)
+        string Responder(string corpo)
         {
             string operacao = "Desconhecida";
             string resultado;
@@ -132,9 +132,9 @@ namespace barueri_ws
         Remessa Processar(string protocolo, string inscricao, string texto)
         {
             List<string> linhas = new List<string>();
-            foreach (string linha in texto.Split('\n'))
-                if (linha.TrimEnd('\r').Length > 0)
-                    linhas.Add(linha.TrimEnd('\r'));
+            foreach (string linha in texto.Replace("\r", "").Split('\n'))
+                if (linha.Length > 0)
+                    linhas.Add(linha);
 
             List<string> erros = new List<string>();
             List<string> registros2 = new List<string>();
