@@ -158,8 +158,9 @@ namespace barueri_ws
                         totalRetencoes += Decimal.Parse(linha.Substring(3, 15)) / 100;
                     else if (n == linhas.Count - 1 && linha[0] == '9')
                     {
-                        if (Int32.Parse(linha.Substring(1, 7)) != linhas.Count)
-                            erros.Add("Linha " + (n + 1) + ": o registro 9 declara " + Int32.Parse(linha.Substring(1, 7)) + " linhas e o arquivo tem " + linhas.Count);
+                        int declaradas = Int32.Parse(linha.Substring(1, 7));
+                        if (declaradas != linhas.Count)
+                            erros.Add("Linha " + (n + 1) + ": o registro 9 declara " + declaradas + " linhas e o arquivo tem " + linhas.Count);
                         if (Decimal.Parse(linha.Substring(8, 15)) / 100 != totalServicos)
                             erros.Add("Linha " + (n + 1) + ": o total dos serviços do registro 9 difere da soma dos registros 2 (" + totalServicos + ")");
                         if (Decimal.Parse(linha.Substring(23, 15)) / 100 != totalRetencoes)
