@@ -28,10 +28,15 @@ public class ModoWsTests : IDisposable
         servidor.Parar();
     }
 
-    string Enviar(string cnpj, string inscricaoLote = "7654321")
+    static void LigarModoWs(string cnpj)
     {
         Directory.CreateDirectory("complementos");
         File.WriteAllText("complementos/" + cnpj + ".txt", "envioWS=sim\n");
+    }
+
+    string Enviar(string cnpj, string inscricaoLote = "7654321")
+    {
+        LigarModoWs(cnpj);
         BeltaroEnviarLoteRpsEnvio envio = Amostras.Lote("lote-ws.xml", cnpj);
         envio.EnviarLoteRpsEnvio.LoteRps.InscricaoMunicipal = inscricaoLote;
         string resposta = "";
@@ -98,8 +103,7 @@ public class ModoWsTests : IDisposable
     [Fact]
     public void ConsultarLoteRps_de_protocolo_nunca_enviado_responde_o_erro_do_servidor()
     {
-        Directory.CreateDirectory("complementos");
-        File.WriteAllText("complementos/00000000000205.txt", "envioWS=sim\n");
+        LigarModoWs("00000000000205");
         string resposta = ConsultarLote("00000000000205", "999");
 
         Assert.Contains("<Situacao>3</Situacao>", resposta);
