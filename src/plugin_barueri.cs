@@ -20,6 +20,8 @@ namespace plugins
         decimal valorTotalServicosReg2 = 0;
         string arqnumeroRPS = "";
         string arqserieRPS = "";
+        string numeroRpsConsultado = "";
+        string serieRpsConsultada = "";
 
         const string VERSAONOVA = "3";
                
@@ -351,7 +353,7 @@ namespace plugins
 
                     r2_tomador_razao_social = infServico.Tomador.RazaoSocial;
 
-                    if (infServico.Tomador.Endereco.Uf.Equals("EX"))
+                    if (infServico.Tomador.Endereco != null && "EX".Equals(infServico.Tomador.Endereco.Uf))
                     {
                         r2_tomador_cidade_estrangeira = "1";
                         r2_pais = num(infServico.Servico.CodigoPais, 3);
@@ -569,7 +571,7 @@ namespace plugins
                 path1 += ".txt";
             }
             
-            StreamWriter arq = new StreamWriter(path1);
+            using StreamWriter arq = new StreamWriter(path1);
 
             Registro1(arq, envio);
             Registro2(arq, envio);
@@ -589,9 +591,10 @@ namespace plugins
                 StreamReader arqWS = new StreamReader(path1);
                 string textoWS = "";
                 textoWS = arqWS.ReadToEnd();
+                arqWS.Close();
 
                 //codificando texto
-                byte[] bytes = System.Text.Encoding.ASCII.GetBytes(textoWS);
+                byte[] bytes = System.Text.Encoding.UTF8.GetBytes(textoWS);
                 string base64 = Convert.ToBase64String(bytes);
 
                 string xml = "";
@@ -616,13 +619,14 @@ namespace plugins
 
                 resposta1 = resposta1.Substring(indice1);
 
-                int indice2 = resposta1.LastIndexOf("</NFeLoteEnviarArquivoResult>") + 29;
+                int indice2 = resposta1.LastIndexOf("</NFeLoteEnviarArquivoResult>");
                 if (indice2 < 0)
                 {
+                    indice2 = resposta1.Length - 29;
                     Log.WriteLine("Nao encontrou tag </NFeLoteEnviarArquivoResult>");
                 }
 
-                resposta1 = resposta1.Substring(0, indice2);
+                resposta1 = resposta1.Substring(0, indice2 + 29);
 
                 Log.WriteLine("RESPOSTA CONVERTIDA\r\n" + resposta1);
 
@@ -665,11 +669,14 @@ namespace plugins
                         novoarqCont1.Close();
                         
                         if(!System.IO.Directory.Exists("controle")) System.IO.Directory.CreateDirectory("controle");
-                        string nomeControle2 = envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item + "." + arqnumeroRPS.TrimStart('0') + "."+ arqserieRPS.Trim() + "."+arqtipoRPS;
+                        for (int i = 0; i < envio.EnviarLoteRpsEnvio.LoteRps.ListaRps.Length; i++)
+                        {
+                            string nomeControle2 = envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item + "." + num(envio.ComplementoRps[i].IdentificacaoRps.Numero, 10).TrimStart('0') + "."+ envio.ComplementoRps[i].IdentificacaoRps.Serie.Trim() + "."+arqtipoRPS;
 
-                        StreamWriter novoarqCont2 = new StreamWriter("controle\\"+nomeControle2);
-                        novoarqCont2.WriteLine(numprotocolo[0].InnerText);
-                        novoarqCont2.Close();
+                            StreamWriter novoarqCont2 = new StreamWriter("controle\\"+nomeControle2);
+                            novoarqCont2.WriteLine(numprotocolo[0].InnerText);
+                            novoarqCont2.Close();
+                        }
                     }
                     else
                     {
@@ -678,7 +685,7 @@ namespace plugins
                             resposta = "<EnviarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaMensagemRetorno><MensagemRetorno>" 
                             + "<Codigo>"+nodesCodigo[0].InnerText+"</Codigo>"
                             + "<Mensagem>"+nodesMensagem[0].InnerText+"</Mensagem>"
-                            + "<Correcao>"+nodesMensagem[0].InnerText+"</Correcao>"
+                            + "<Correcao>"+nodesCorrecao[0].InnerText+"</Correcao>"
                             +"</MensagemRetorno></ListaMensagemRetorno></EnviarLoteRpsResposta>";
                         }     
                         else  if (lista != null && lista.Count > 0 && numprotocolo != null && numprotocolo.Count > 0)
@@ -782,20 +789,20 @@ namespace plugins
 
                 resposta1 = resposta1.Substring(indice1);
 
-                int indice2 = resposta1.LastIndexOf("</NFeLoteStatusArquivoResult>") + 29;
+                int indice2 = resposta1.LastIndexOf("</NFeLoteStatusArquivoResult>");
                 if (indice2 < 0)
                 {
+                    indice2 = resposta1.Length - 29;
                     Log.WriteLine("Nao encontrou tag </NFeLoteStatusArquivoResult>");
                 }
 
-                resposta1 = resposta1.Substring(0, indice2);
+                resposta1 = resposta1.Substring(0, indice2 + 29);
 
                 Log.WriteLine("RESPOSTA CONVERTIDA\r\n" + resposta1);
                 
                 string nomeArquivoRetorno = "";
                 XmlDocument xmlResp = new XmlDocument();
                 xmlResp.XmlResolver = null;
-                xmlResp.LoadXml(resposta1);
             
                 XmlNodeList nomeArqRetorno = null;
                 XmlNodeList numprotocolo = null;
@@ -863,7 +870,7 @@ namespace plugins
                             +"<Situacao>"+3+"</Situacao>"
                             +"<ListaMensagemRetorno><MensagemRetorno><Codigo>"+nodesCodigo[0].InnerText+"</Codigo>"
                             +"<Mensagem>"+nodesMensagem[0].InnerText+"</Mensagem>"
-                            +"<Correcao>"+nodesMensagem[0].InnerText+"</Correcao>"
+                            +"<Correcao>"+nodesCorrecao[0].InnerText+"</Correcao>"
                             +"</MensagemRetorno></ListaMensagemRetorno></ConsultarLoteRpsResposta>"; 
                             return;
                         }     
@@ -922,13 +929,14 @@ namespace plugins
 
                 resposta2 = resposta2.Substring(indice3);
 
-                int indice4 = resposta2.LastIndexOf("</NFeLoteBaixarArquivoResult>") + 29;
+                int indice4 = resposta2.LastIndexOf("</NFeLoteBaixarArquivoResult>");
                 if (indice4 < 0)
                 {
+                    indice4 = resposta2.Length - 29;
                     Log.WriteLine("Nao encontrou tag </NFeLoteBaixarArquivoResult>");
                 }
 
-                resposta2 = resposta2.Substring(0, indice4);
+                resposta2 = resposta2.Substring(0, indice4 + 29);
 
                 Log.WriteLine("RESPOSTA CONVERTIDA\r\n" + resposta2);
 
@@ -1006,7 +1014,7 @@ namespace plugins
                             resposta = "<ConsultarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\">"
                             +"<ListaMensagemRetorno><MensagemRetorno><Codigo>"+nodesCodigo[0].InnerText+"</Codigo>"
                             +"<Mensagem>"+nodesMensagem[0].InnerText+"</Mensagem>"
-                            +"<Correcao>"+nodesMensagem[0].InnerText+"</Correcao>"
+                            +"<Correcao>"+nodesCorrecao[0].InnerText+"</Correcao>"
                             +"</MensagemRetorno></ListaMensagemRetorno></ConsultarLoteRpsResposta>"; 
                             return;
                         }     
@@ -1084,6 +1092,10 @@ namespace plugins
                     string linha;
 
                     montaNumeroSerie(envio.ConsultarLoteRpsEnvio.Protocolo, ref numero, ref serie);
+                    if (numeroRpsConsultado != ""){
+                        numero = numeroRpsConsultado;
+                        serie = serieRpsConsultada;
+                    }
 
                     while ((linha = arqLeitura.ReadLine()) != null)
                     {
@@ -1092,7 +1104,7 @@ namespace plugins
                        
                         if (linha.StartsWith("2"))
                         {
-                            if (buscaEnvioWS.Equals("sim")){
+                            if (buscaEnvioWS.Equals("sim") && numeroRpsConsultado == ""){
                                 numero = linha.Substring(54, 10);
                                 serie = linha.Substring(50, 4);
                             }
@@ -1156,7 +1168,10 @@ namespace plugins
             envioP.ConsultarLoteRpsEnvio.Prestador = envio.ConsultarNfseRpsEnvio.Prestador;
             envioP.ConsultarLoteRpsEnvio.Protocolo = conteudoNum.Trim();
 
+            numeroRpsConsultado = num(numRPSConsulta, 10);
+            serieRpsConsultada = alfa(serieRPSConsulta, 4);
             BeltaroConsultarLoteRps(envioP, url, certificado, ref resposta);
+            numeroRpsConsultado = "";
 
             string resposta2 = resposta;
             resposta2 = resposta2.Replace("ConsultarLoteRpsResposta", "ConsultarNfseRpsResposta");

@@ -8,10 +8,12 @@ public class ModoOfflineTests
     const string PASTA = "PASTA_COMPARTILHADA_NO_SERVIDOR\\";
     IPluginSolucao plugin = new plugins.plugin_barueri();
 
-    string[] Enviar(string cnpj)
+    string[] Enviar(string cnpj, Action<BeltaroEnviarLoteRpsEnvio> mudar = null)
     {
+        BeltaroEnviarLoteRpsEnvio envio = Amostras.Lote("lote.xml", cnpj);
+        mudar?.Invoke(envio);
         string resposta = "";
-        plugin.BeltaroEnviarLoteRps(Amostras.Lote("lote.xml", cnpj), PASTA, null, ref resposta);
+        plugin.BeltaroEnviarLoteRps(envio, PASTA, null, ref resposta);
         Assert.Contains("<Codigo>00</Codigo>", resposta);
         return File.ReadAllLines(PASTA + cnpj + ".txt");
     }
@@ -50,6 +52,15 @@ public class ModoOfflineTests
         Assert.Equal('1', segundo[251]);
         Assert.Equal("12492", primeiro.Substring(498, 5));
         Assert.Equal("2    ", segundo.Substring(498, 5));
+    }
+
+    [Fact]
+    public void EnviarLoteRps_grava_tomador_sem_endereco()
+    {
+        string segundo = Enviar("00000000000105", e => e.EnviarLoteRpsEnvio.LoteRps.ListaRps[1].InfDeclaracaoPrestacaoServico.Tomador.Endereco = null)[6];
+
+        Assert.Equal("2    100012345678909Maria da Silva", segundo.Substring(498, 34));
+        Assert.Equal(new string(' ', 75), segundo.Substring(577, 75));
     }
 
     [Fact]

@@ -61,6 +61,8 @@ public class ModoWsTests : IDisposable
         Assert.Contains("<Protocolo>1</Protocolo>", resposta);
         Assert.Equal("7", File.ReadAllText("controle\\00000000000201.1").Trim());
         Assert.Equal("1", File.ReadAllText("controle\\00000000000201.15.B.1").Trim());
+        Assert.Contains("Comércio Exemplo Ltda", servidor.ArquivosRecebidos["1"]);
+        Assert.Equal(File.ReadAllText(PASTA + "00000000000201_7.txt"), servidor.ArquivosRecebidos["1"]);
     }
 
     [Fact]
@@ -74,19 +76,46 @@ public class ModoWsTests : IDisposable
         Assert.True(File.Exists(PASTA + "Beltaro_Retorno_00000000000202\\00000000000202.7.txt"));
     }
 
+    string ConsultarNfseRps(string cnpj, Action<BeltaroConsultarNfseRpsEnvio> mudar = null)
+    {
+        BeltaroConsultarNfseRpsEnvio envio = Amostras.Ler<BeltaroConsultarNfseRpsEnvio>("consultar-nfse-rps.xml");
+        envio.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.Item = cnpj;
+        mudar?.Invoke(envio);
+        string resposta = "";
+        plugin.BeltaroConsultarNfseRps(envio, url, null, ref resposta);
+        return resposta;
+    }
+
     [Fact]
     public void ConsultarNfseRps_responde_a_nfse_do_rps_enviado()
     {
         Enviar("00000000000203");
-        BeltaroConsultarNfseRpsEnvio envio = Amostras.Ler<BeltaroConsultarNfseRpsEnvio>("consultar-nfse-rps.xml");
-        envio.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.Item = "00000000000203";
-        string resposta = "";
-        plugin.BeltaroConsultarNfseRps(envio, url, null, ref resposta);
+        string resposta = ConsultarNfseRps("00000000000203");
 
         Assert.StartsWith("<ConsultarNfseRpsResposta", resposta);
         Assert.Matches("<CompNfse><Nfse><InfNfse><Numero>000001</Numero><CodigoVerificacao>[0-9A-F]{24}</CodigoVerificacao>", resposta);
         Assert.Contains("<Numero>0000000015</Numero><Serie>B</Serie>", resposta);
         Assert.DoesNotContain("<Situacao>", resposta);
+    }
+
+    [Fact]
+    public void ConsultarNfseRps_de_lote_com_dois_rps_responde_a_nfse_de_cada_um()
+    {
+        LigarModoWs("00000000000206");
+        string resposta = "";
+        plugin.BeltaroEnviarLoteRps(Amostras.Lote("lote.xml", "00000000000206"), url, null, ref resposta);
+
+        foreach (string numero in new[] { "1", "2" })
+        {
+            resposta = ConsultarNfseRps("00000000000206", e =>
+            {
+                e.ConsultarNfseRpsEnvio.Prestador.InscricaoMunicipal = "1234567";
+                e.ConsultarNfseRpsEnvio.IdentificacaoRps.Numero = numero;
+                e.ConsultarNfseRpsEnvio.IdentificacaoRps.Serie = "A";
+            });
+            Assert.Contains("<Numero>00000" + numero + "</Numero>", resposta);
+            Assert.Contains("<Numero>000000000" + numero + "</Numero><Serie>A</Serie>", resposta);
+        }
     }
 
     [Fact]

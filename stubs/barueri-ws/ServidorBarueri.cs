@@ -1,7 +1,7 @@
 // Stand-in for the municipality of Barueri's NFS-e file web service (SOAP 1.2), which can't be had
 // here. Written from plugin_barueri's calls: NFeLoteEnviarArquivo, NFeLoteStatusArquivo and
-// NFeLoteBaixarArquivo. The lots it receives are checked and processed at once; state is kept in
-// memory for the run.
+// NFeLoteBaixarArquivo. The lots it receives are checked and processed at once; state, and each
+// file received by its protocol, is kept in memory for the run.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -31,6 +31,7 @@ namespace barueri_ws
         Dictionary<string, Remessa> remessas = new Dictionary<string, Remessa>();
         int ultimoProtocolo = 0;
         int ultimaNfse = 0;
+        public Dictionary<string, string> ArquivosRecebidos = new Dictionary<string, string>();
 
         public void Iniciar(string prefixo)
         {
@@ -125,6 +126,7 @@ namespace barueri_ws
             {
                 string protocolo = (++ultimoProtocolo).ToString();
                 remessas[protocolo] = Processar(protocolo, inscricao, texto);
+                ArquivosRecebidos[protocolo] = texto;
                 return Elemento("ProtocoloRemessa", protocolo) + Mensagens("OK200", "Arquivo recebido com o protocolo " + protocolo, "");
             }
         }
