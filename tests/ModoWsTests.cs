@@ -61,8 +61,8 @@ public class ModoWsTests : IDisposable
         Assert.Contains("<Protocolo>1</Protocolo>", resposta);
         Assert.Equal("7", File.ReadAllText("controle\\00000000000201.1").Trim());
         Assert.Equal("1", File.ReadAllText("controle\\00000000000201.15.B.1").Trim());
-        Assert.Contains("Comércio Exemplo Ltda", servidor.ArquivosRecebidos["1"]);
-        Assert.Equal(File.ReadAllText(PASTA + "00000000000201_7.txt"), servidor.ArquivosRecebidos["1"]);
+        Assert.Contains("Comércio Exemplo Ltda", servidor.ArquivoRecebido("1"));
+        Assert.Equal(File.ReadAllText(PASTA + "00000000000201_7.txt"), servidor.ArquivoRecebido("1"));
     }
 
     [Fact]

@@ -25,13 +25,13 @@ namespace barueri_ws
             public string NomeArqRetorno;
             public string Mensagem;
             public string Arquivo;
+            public string ArquivoRecebido;
         }
 
         HttpListener ouvinte = new HttpListener();
         Dictionary<string, Remessa> remessas = new Dictionary<string, Remessa>();
         int ultimoProtocolo = 0;
         int ultimaNfse = 0;
-        public Dictionary<string, string> ArquivosRecebidos = new Dictionary<string, string>();
 
         public void Iniciar(string prefixo)
         {
@@ -126,7 +126,7 @@ namespace barueri_ws
             {
                 string protocolo = (++ultimoProtocolo).ToString();
                 remessas[protocolo] = Processar(protocolo, inscricao, texto);
-                ArquivosRecebidos[protocolo] = texto;
+                remessas[protocolo].ArquivoRecebido = texto;
                 return Elemento("ProtocoloRemessa", protocolo) + Mensagens("OK200", "Arquivo recebido com o protocolo " + protocolo, "");
             }
         }
@@ -205,6 +205,12 @@ namespace barueri_ws
             remessa.Mensagem = "Arquivo importado: " + registros2.Count + " NFS-e";
             remessa.Arquivo = retorno.ToString();
             return remessa;
+        }
+
+        public string ArquivoRecebido(string protocolo)
+        {
+            lock (remessas)
+                return remessas[protocolo].ArquivoRecebido;
         }
 
         string Status(XmlDocument pedido)
