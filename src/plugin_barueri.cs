@@ -16,7 +16,7 @@ namespace plugins
     public class plugin_barueri : IPluginSolucao
     {
         int totallinhas = 0;
-        decimal valorTotasRetencoes = 0;
+        decimal valorTotalRetencoes = 0;
         decimal valorTotalServicosReg2 = 0;
         string arqnumeroRPS = "";
         string arqserieRPS = "";
@@ -122,10 +122,10 @@ namespace plugins
                     mensagemRetorno = mensagemRetorno+ "<Codigo>E99</Codigo><Mensagem>O RPS de número "+NumeroRps+", não foi encontrado no arquivo "+arquivo+"!</Mensagem><Correcao>Pesquise novamente esse RPS em um outro arquivo!</Correcao>";
         }
         
-        private string retornoConsultaLote(Nota envio)
+        private string retornoConsultaLote(Nota nota)
         {
-            string dataEmissao = envio.dataEmissao.Substring(0,4)+"-"+envio.dataEmissao.Substring(4,2)+"-"+envio.dataEmissao.Substring(6,2)+"T"+envio.horaEmissao.Substring(0,2)+":"+envio.horaEmissao.Substring(2,2)+":"+envio.horaEmissao.Substring(4,2);
-            envio.competencia = dataEmissao;
+            string dataEmissao = nota.dataEmissao.Substring(0,4)+"-"+nota.dataEmissao.Substring(4,2)+"-"+nota.dataEmissao.Substring(6,2)+"T"+nota.horaEmissao.Substring(0,2)+":"+nota.horaEmissao.Substring(2,2)+":"+nota.horaEmissao.Substring(4,2);
+            nota.competencia = dataEmissao;
             string XMLRetorno;
             XMLRetorno = "<ConsultarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\">";
             XMLRetorno = XMLRetorno + "<Situacao>4</Situacao>";
@@ -133,21 +133,21 @@ namespace plugins
             XMLRetorno = XMLRetorno + "<CompNfse>";
             XMLRetorno = XMLRetorno + "<Nfse>";
             XMLRetorno = XMLRetorno + "<InfNfse>";
-            XMLRetorno = XMLRetorno + "<Numero>"+envio.numeroNFSe+"</Numero>";
-            XMLRetorno = XMLRetorno + "<CodigoVerificacao>"+envio.codigoAutenticidade+"</CodigoVerificacao>";   
+            XMLRetorno = XMLRetorno + "<Numero>"+nota.numeroNFSe+"</Numero>";
+            XMLRetorno = XMLRetorno + "<CodigoVerificacao>"+nota.codigoAutenticidade+"</CodigoVerificacao>";   
             XMLRetorno = XMLRetorno + "<DataEmissao>"+dataEmissao+"</DataEmissao>";
             XMLRetorno = XMLRetorno + "<DeclaracaoPrestacaoServico>";
             XMLRetorno = XMLRetorno + "<InfDeclaracaoPrestacaoServico>";
             XMLRetorno = XMLRetorno + "<Rps>";
             XMLRetorno = XMLRetorno + "<IdentificacaoRps>";
-            XMLRetorno = XMLRetorno + "<Numero>"+envio.numeroRps+"</Numero>";  
-            XMLRetorno = XMLRetorno + "<Serie>"+envio.serieRps.Trim()+"</Serie>";
+            XMLRetorno = XMLRetorno + "<Numero>"+nota.numeroRps+"</Numero>";  
+            XMLRetorno = XMLRetorno + "<Serie>"+nota.serieRps.Trim()+"</Serie>";
             XMLRetorno = XMLRetorno + "<Tipo>1</Tipo>"; 
             XMLRetorno = XMLRetorno + "</IdentificacaoRps>";
             XMLRetorno = XMLRetorno + "<DataEmissao>"+dataEmissao+"</DataEmissao>"; 
             XMLRetorno = XMLRetorno + " <Status>0</Status>";
             XMLRetorno = XMLRetorno + "</Rps>";
-            XMLRetorno = XMLRetorno + "<Competencia>"+envio.competencia+"</Competencia>";
+            XMLRetorno = XMLRetorno + "<Competencia>"+nota.competencia+"</Competencia>";
             XMLRetorno = XMLRetorno + "<OptanteSimplesNacional>2</OptanteSimplesNacional>";
             XMLRetorno = XMLRetorno + "<IncentivoFiscal>2</IncentivoFiscal>";
             XMLRetorno = XMLRetorno + "</InfDeclaracaoPrestacaoServico>";
@@ -319,9 +319,9 @@ namespace plugins
                 tcInfDeclaracaoPrestacaoServico infServico = envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico;
 
                 int codMunPrestador = envio.ComplementoLote.DadosPrestador.Endereco.CodigoMunicipio;
-                int codMumiPrestacao = infServico.Servico.CodigoMunicipio;
+                int codMunPrestacao = infServico.Servico.CodigoMunicipio;
 
-                if (codMunPrestador != codMumiPrestacao)
+                if (codMunPrestador != codMunPrestacao)
                     r2_tributa_municipio = "2";
 
                 r2_tomador_cpf_cgc = "";
@@ -503,7 +503,7 @@ namespace plugins
             string r3_tipo_registro = "3";
             string r3_valor_imposto ="";
             
-            valorTotasRetencoes += valorimposto;
+            valorTotalRetencoes += valorimposto;
             r3_valor_imposto = valor(valorimposto, "valor");
 
             totallinhas++;
@@ -532,7 +532,7 @@ namespace plugins
 
             totallinhas++;
 
-            r9_valor_total_retencoes = valor(valorTotasRetencoes, "valor");
+            r9_valor_total_retencoes = valor(valorTotalRetencoes, "valor");
 
             txt.WriteLine(r9_tipo_registro + num(totallinhas, 7) + num(r9_valor_total_nf, 15) + num(r9_valor_total_retencoes, 15));
         }
@@ -749,9 +749,9 @@ namespace plugins
             if (buscaEnvioWS.Equals("sim")){
                 
                 if(!String.IsNullOrEmpty(timeoutConsulta)){
-                    int timeento_consulta = Int32.Parse(timeoutConsulta);
-                    timeento_consulta = timeento_consulta*1000;
-                    System.Threading.Thread.Sleep(timeento_consulta);
+                    int timeout_consulta = Int32.Parse(timeoutConsulta);
+                    timeout_consulta = timeout_consulta*1000;
+                    System.Threading.Thread.Sleep(timeout_consulta);
                 }
 
                 string controleArq = envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item + "." + envio.ConsultarLoteRpsEnvio.Protocolo;
