@@ -25,7 +25,7 @@ namespace plugins
 
         const string VERSAONOVA = "3";
                
-        sbyte arqtipoRPS = (sbyte)1;
+        sbyte arqtipoRPS = 1;
         bool temErro = false;
         const string VERSAO = "v3 24/05/2023";
         const string NAMESPACE = "http://www.abrasf.org.br/nfse.xsd";
@@ -161,12 +161,11 @@ namespace plugins
         }
 
         private string incluiDelimitador(string descricao){
-            string result = descricao;
             string resultRetorno = string.Empty;
             int contadorResult = 0;
             int contadorNumeroCaracteres = 100;
 
-            foreach(char c in result){
+            foreach(char c in descricao){
                 contadorResult ++;
 
                     if(contadorResult == contadorNumeroCaracteres){
@@ -438,9 +437,6 @@ namespace plugins
                     r2_tomador_uf = "";
                     r2_tomador_cep = "";
                 }
-
-                Int32 numeroRPSInt = 0;
-                Int32.TryParse(infServico.Rps.IdentificacaoRps.Serie, out numeroRPSInt);
 
                 totallinhas++;
                 txt.WriteLine(r2_tipo_registro +//tipo de registro 
@@ -951,7 +947,7 @@ namespace plugins
                 try
                 {
                     xml_2_respConvertido.LoadXml(resposta2);
-                    nodesRetorno = xml_2_respConvertido.GetElementsByTagName("ArquivoRPSBase64", "*"); ;
+                    nodesRetorno = xml_2_respConvertido.GetElementsByTagName("ArquivoRPSBase64", "*");
                     nodesNomeArq = xml_2_respConvertido.GetElementsByTagName("NomeArquivoRetorno", "*");
                     numprotocolo = xml_2_respConvertido.GetElementsByTagName("ProtocoloRemessa", "*");
                     lista = xml_2_respConvertido.GetElementsByTagName("ListaMensagemRetorno", "*");
@@ -1173,15 +1169,13 @@ namespace plugins
             BeltaroConsultarLoteRps(envioP, url, certificado, ref resposta);
             numeroRpsConsultado = "";
 
-            string resposta2 = resposta;
-            resposta2 = resposta2.Replace("ConsultarLoteRpsResposta", "ConsultarNfseRpsResposta");
-            resposta2 = resposta2.Replace("<Situacao>1</Situacao>", "");
-            resposta2 = resposta2.Replace("<Situacao>2</Situacao>", "");
-            resposta2 = resposta2.Replace("<Situacao>3</Situacao>", "");
-            resposta2 = resposta2.Replace("<Situacao>4</Situacao>", "");
-            resposta2 = resposta2.Replace("<ListaNfse>", "");
-            resposta2 = resposta2.Replace("</ListaNfse>", "");
-            resposta = resposta2;
+            resposta = resposta.Replace("ConsultarLoteRpsResposta", "ConsultarNfseRpsResposta");
+            resposta = resposta.Replace("<Situacao>1</Situacao>", "");
+            resposta = resposta.Replace("<Situacao>2</Situacao>", "");
+            resposta = resposta.Replace("<Situacao>3</Situacao>", "");
+            resposta = resposta.Replace("<Situacao>4</Situacao>", "");
+            resposta = resposta.Replace("<ListaNfse>", "");
+            resposta = resposta.Replace("</ListaNfse>", "");
         }
         #endregion
 
