@@ -536,7 +536,7 @@ namespace plugins
         #region BeltaroEnviarLoteRps
         public void BeltaroEnviarLoteRps(BeltaroEnviarLoteRpsEnvio envio, string url, X509Certificate2 certificado, ref string resposta)
         {
-            Log.WriteLine("plugin_barueri BeltaroEnviarLoteRps v3 24/05/2023");
+            Log.WriteLine("plugin_barueri BeltaroEnviarLoteRps " + VERSAO);
 
             String buscaEnvioWS = Funcoes.FunGenericas.BuscaComplementosConfigurador(envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item, "envioWS").Trim().ToLower();
             
@@ -727,7 +727,7 @@ namespace plugins
         #region BeltaroConsultarLoteRps
         public void BeltaroConsultarLoteRps(BeltaroConsultarLoteRpsEnvio envio, string url, X509Certificate2 certificado, ref string resposta)
         {
-            Log.WriteLine("plugin_barueri BeltaroConsultarLoteRps v3 24/05/2023");
+            Log.WriteLine("plugin_barueri BeltaroConsultarLoteRps " + VERSAO);
             string directoryRetorno = DiretorioRetorno(envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item);
             string diretorioFinalArquivo = "";
             if (envio.Ambiente.Equals("p"))
