@@ -18,8 +18,6 @@ namespace plugins
         int totallinhas = 0;
         decimal valorTotalRetencoes = 0;
         decimal valorTotalServicosReg2 = 0;
-        string arqnumeroRPS = "";
-        string arqserieRPS = "";
         string numeroRpsConsultado = "";
         string serieRpsConsultada = "";
 
@@ -312,8 +310,6 @@ namespace plugins
                 r2_serie = envio.ComplementoRps[i].IdentificacaoRps.Serie.Trim();
                 r2_data = data(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Rps.DataEmissao);
                 r2_hora = hora(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Rps.DataEmissao);
-                arqnumeroRPS = r2_num_rps;
-                arqserieRPS = r2_serie;
 
                 tcInfDeclaracaoPrestacaoServico infServico = envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico;
 
